@@ -191,7 +191,7 @@ namespace SincronizadorDirectorios
                         Uri target;
                         try
                         {
-                            target = new Uri(baseUri, href);
+                            target = new Uri(new Uri(dirUrl), href);
                         }
                         catch { continue; }
 

@@ -56,7 +56,7 @@ namespace SincronizadorDirectorios
 
                 try
                 {
-                    var fileUrl = urlRemota + nombreRelativo; // nombreRelativo ya está en formato path con '/' para URL
+                    var fileUrl = urlRemota + string.Join("/", nombreRelativo.Split('/').Select(Uri.EscapeDataString)); // nombreRelativo usa '/'; se escapa cada segmento para la URL
                     // Obtener metadata con HEAD (con retries) o fallback GET
                     var meta = await GetRemoteMetadataWithRetries(fileUrl);
                     if (meta == null)

@@ -184,7 +184,7 @@ namespace SincronizadorDirectorios
                         var href = m.Groups[1].Value;
                         var nameLabel = m.Groups[2].Value;
 
-                        if (string.IsNullOrWhiteSpace(href) || href == "../" || nameLabel == "Parent Directory")
+                        if (string.IsNullOrWhiteSpace(href) || href == "../" || href.StartsWith('?') || nameLabel == "Parent Directory")
                             continue;
 
                         // Construir URI absoluta para el elemento

@@ -39,7 +39,7 @@ namespace SincronizadorDirectorios.Tests
             _servidor.Poner("/", Listado("a.txt", "datos.bin", "sub/"), Fecha);
             _servidor.Poner("/a.txt", "hola", Fecha);
             _servidor.Poner("/datos.bin", binario, Fecha);
-            _servidor.Poner("/sub/", Listado("c.txt"), Fecha);
+            _servidor.Poner("/sub/", Listado("?C=N;O=D", "c.txt"), Fecha);
             _servidor.Poner("/sub/c.txt", "en sub", Fecha);
 
             await Sincronizar(_servidor.Url);
@@ -47,6 +47,7 @@ namespace SincronizadorDirectorios.Tests
             Assert.Equal("hola", File.ReadAllText(Path.Combine(Local, "a.txt")));
             Assert.Equal(binario, File.ReadAllBytes(Path.Combine(Local, "datos.bin")));
             Assert.Equal("en sub", File.ReadAllText(Path.Combine(Local, "sub", "c.txt")));
+            Assert.DoesNotContain("[ERROR]", Log);
             foreach (var f in new[] { "a.txt", "datos.bin", Path.Combine("sub", "c.txt") })
                 Assert.Equal(Fecha, File.GetLastWriteTimeUtc(Path.Combine(Local, f)));
             Assert.Equal(100, _porcentajes.Last());

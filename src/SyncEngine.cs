@@ -258,7 +258,7 @@ namespace SincronizadorDirectorios
                 try
                 {
                     using var req = new HttpRequestMessage(HttpMethod.Head, fileUrl);
-                    var resp = await _client.SendAsync(req);
+                    using var resp = await _client.SendAsync(req);
                     if (resp.IsSuccessStatusCode)
                     {
                         long? len = null;
@@ -287,7 +287,7 @@ namespace SincronizadorDirectorios
             // Fallback GET para metadata (pero no leer todo el content aquí)
             try
             {
-                var resp = await _client.GetAsync(fileUrl, HttpCompletionOption.ResponseHeadersRead);
+                using var resp = await _client.GetAsync(fileUrl, HttpCompletionOption.ResponseHeadersRead);
                 if (resp.IsSuccessStatusCode)
                 {
                     long? len = resp.Content.Headers.ContentLength;

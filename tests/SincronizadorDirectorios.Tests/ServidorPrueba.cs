@@ -8,12 +8,13 @@ using System.Threading.Tasks;
 namespace SincronizadorDirectorios.Tests
 {
     // Servidor HTTP de prueba en 127.0.0.1: sirve los listados y archivos que cada prueba define por ruta,
-    // con Content-Length y Last-Modified; responde HEAD, o 405 a HEAD si se pide.
+    // con Content-Length y Last-Modified; responde HEAD, o 405 a HEAD si se pide; anota el puerto de cada conexión cliente.
     public sealed class ServidorPrueba : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
         private readonly Dictionary<string, (byte[] Datos, DateTime Fecha)> _rutas = new();
         public bool HeadNoPermitido { get; set; }
+        public HashSet<int> PuertosCliente { get; } = new();
         public string Url { get; }
 
         public ServidorPrueba()
@@ -41,7 +42,8 @@ namespace SincronizadorDirectorios.Tests
                 (byte[] Datos, DateTime Fecha) r;
                 bool existe;
                 lock (_rutas) existe = _rutas.TryGetValue(ctx.Request.Url.AbsolutePath, out r);
-                if (HeadNoPermitido && ctx.Request.HttpMethod == "HEAD") resp.StatusCode = 405;
+                PuertosCliente.Add(ctx.Request.RemoteEndPoint.Port);
+                if (HeadNoPermitido && ctx.Request.HttpMethod == "HEAD") (resp.StatusCode, resp.ContentLength64) = (405, 0);
                 else if (!existe) resp.StatusCode = 404;
                 else
                 {

@@ -135,6 +135,7 @@ namespace SincronizadorDirectorios.Tests
             await Sincronizar(_servidor.Url);
 
             Assert.Equal("hola", File.ReadAllText(Path.Combine(Local, "a.txt")));
+            Assert.Single(_servidor.PuertosCliente); // la respuesta del GET de metadata se libera y la descarga reutiliza la conexión
         }
 
         [Fact]

@@ -261,8 +261,7 @@ namespace SincronizadorDirectorios
                     using var resp = await _client.SendAsync(req);
                     if (resp.IsSuccessStatusCode)
                     {
-                        long? len = null;
-                        if (resp.Content.Headers.ContentLength.HasValue) len = resp.Content.Headers.ContentLength.Value;
+                        long? len = resp.Content.Headers.ContentLength;
 
                         DateTimeOffset? lm = null;
                         if (resp.Content.Headers.LastModified.HasValue) lm = resp.Content.Headers.LastModified.Value;

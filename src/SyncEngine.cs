@@ -178,6 +178,7 @@ namespace SincronizadorDirectorios
                     // Buscar href y nombre: patrón típico de listados Apache: <a href="file.txt">file.txt</a>
                     var rx = new Regex("<a\\s+href=\"([^\"]+)\"[^>]*>([^<]+)</a>", RegexOptions.IgnoreCase);
                     var matches = rx.Matches(html);
+                    var dirUri = new Uri(dirUrl);
 
                     foreach (Match m in matches)
                     {
@@ -191,7 +192,7 @@ namespace SincronizadorDirectorios
                         Uri target;
                         try
                         {
-                            target = new Uri(new Uri(dirUrl), href);
+                            target = new Uri(dirUri, href);
                         }
                         catch { continue; }
 
